@@ -148,7 +148,12 @@ namespace TerrainGen
 
         static bool WorkbenchOpen()
         {
-            return Process.GetProcesses().Any(p => p.ProcessName.StartsWith("ArmaReforgerWorkbench", StringComparison.OrdinalIgnoreCase));
+            // A process that ends while the list is read has no name any more; it is not Workbench.
+            return Process.GetProcesses().Any(p =>
+            {
+                try { return p.ProcessName.StartsWith("ArmaReforgerWorkbench", StringComparison.OrdinalIgnoreCase); }
+                catch (InvalidOperationException) { return false; }
+            });
         }
 
         bool PythonReady()
