@@ -88,7 +88,7 @@ namespace TerrainGen
                 if (Regex.IsMatch(line, @"\.ps1:?\s*\d+") || line.StartsWith("+ ")) errorDone = true;
                 if (!errorDone)
                 {
-                    errorText.Append(line);
+                    errorText.AppendLine(line);
                     // Collapsing whitespace joins the wrapped lines into one sentence.
                     Error = Regex.Replace(errorText.ToString(), @"\s+", " ").Trim();
                 }
@@ -246,6 +246,7 @@ namespace TerrainGen
                 // Flush the last output lines before deciding the result.
                 process.WaitForExit();
                 Finish(job, process.ExitCode, "");
+                process.Dispose();
             };
 
             lock (gate)
@@ -276,7 +277,7 @@ namespace TerrainGen
             return job;
         }
 
-        static string Quote(string arg)
+        internal static string Quote(string arg)
         {
             // Switches (-Zip, -ToolsDir...) stay bare; everything else keeps its spaces.
             if (arg.StartsWith("-") && !arg.Contains(" ")) return arg;

@@ -143,7 +143,8 @@ namespace TerrainGen
 
         public string AddOrigin(string origin)
         {
-            origin = Normalize(origin);
+            // Not Normalize, which blanks the built-in page: that page is already allowed.
+            origin = origin.Trim().TrimEnd('/');
             if (!Regex.IsMatch(origin, @"^https?://[^/\s]+$", RegexOptions.IgnoreCase))
                 return "Enter the site's address without a path, for example https://terrain.example.com";
 

@@ -290,12 +290,12 @@ namespace TerrainGen
             {
                 if (on)
                 {
-                    // The executable path and each argument are quoted so paths with spaces
-                    // survive; --background keeps the window hidden at logon.
+                    // The executable path and each argument are quoted as Importer.Quote does, so
+                    // paths with spaces survive; --background keeps the window hidden at logon.
                     var line = "\"" + Application.ExecutablePath + "\" --background";
                     foreach (var arg in settings.StartupArgs)
                     {
-                        line += " \"" + arg + "\"";
+                        line += " " + Importer.Quote(arg);
                     }
                     run.SetValue(RunValue, line);
                 }

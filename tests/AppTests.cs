@@ -25,8 +25,8 @@ namespace TerrainGen
             job.OnLine("Report folder: C:\\temp\\report", false);
             Assert.Equal(new[] { "loading the world", "C:\\addons\\map", "C:\\temp\\report" }, new[] { job.Activity, job.Addon, job.ReportDir });
 
-            job.OnLine("Workbench addons folder not fou", true);
-            job.OnLine("nd:   C:\\addons", true);
+            job.OnLine("Workbench addons folder", true);
+            job.OnLine("not found:   C:\\addons", true);
             job.OnLine("At C:\\scripts\\import_zip.ps1:42 char:5", true);
             job.OnLine("after the position", true);
             Assert.Equal("Workbench addons folder not found: C:\\addons", job.Error);
@@ -58,7 +58,7 @@ namespace TerrainGen
             {
                 Assert.True(TrayApp.StartsWithWindows());
                 using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                    Assert.EndsWith("\" --background \"--origin\" \"https://cli.example\"", (string)run.GetValue("TerrainGen Helper"));
+                    Assert.EndsWith("\" --background --origin \"https://cli.example\"", (string)run.GetValue("TerrainGen Helper"));
             }
             finally
             {
