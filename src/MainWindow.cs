@@ -26,7 +26,7 @@ namespace TerrainGen
         private readonly Label[] details = new Label[5];
         private readonly Label importTitle = new Label { AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) };
         private readonly Label importStep = new Label { AutoSize = false, Dock = DockStyle.Top, Height = 48 };
-        private readonly ProgressBar progress = new ProgressBar { Dock = DockStyle.Top, Maximum = 12, Height = 18 };
+        private readonly ProgressBar progress = new ProgressBar { Dock = DockStyle.Top, Maximum = ImportJob.StepTotal, Height = 18 };
         private readonly Button importButton = new Button { Text = "Import a ZIP...", AutoSize = true };
         private readonly Button stopButton = new Button { Text = "Stop", AutoSize = true };
         private readonly Button reportButton = new Button { Text = "Open report", AutoSize = true };
@@ -464,9 +464,9 @@ namespace TerrainGen
                     jobName = job.Name; jobStep = job.Step; jobError = job.Error; jobAddon = job.Addon; jobActivity = job.Activity; stepNumber = job.StepNumber; elapsed = job.Duration;
                 }
             }
-            // The bar's Maximum is 12, so the step is capped at 12 to keep Value in range. A
-            // higher step number would make the setter throw.
-            progress.Value = Math.Min(stepNumber, 12);
+            // The bar's Maximum is StepTotal, so the step is capped at StepTotal to keep Value in
+            // range. A higher step number would make the setter throw.
+            progress.Value = Math.Min(stepNumber, ImportJob.StepTotal);
 
             if (job == null)
             {
@@ -478,7 +478,7 @@ namespace TerrainGen
             else if (running)
             {
                 importTitle.Text = "Importing " + jobName + " (" + Util.Elapsed(elapsed) + ")";
-                importStep.Text = "Step " + stepNumber + " of " + 12 + ": " + jobStep + ". " +
+                importStep.Text = "Step " + stepNumber + " of " + ImportJob.StepTotal + ": " + jobStep + ". " +
                     (jobActivity != "" ? "Workbench: " + jobActivity : "Workbench windows will open and close; leave them alone.");
                 importStep.ForeColor = SystemColors.ControlText;
             }

@@ -32,11 +32,11 @@ namespace TerrainGen
             this.importer = importer;
             hosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
-                "127.0.0.1:" + 47615,
-                "localhost:" + 47615
+                "127.0.0.1:" + Settings.Port,
+                "localhost:" + Settings.Port
             };
-            listener.Prefixes.Add("http://127.0.0.1:" + 47615 + "/");
-            listener.Prefixes.Add("http://localhost:" + 47615 + "/");
+            listener.Prefixes.Add("http://127.0.0.1:" + Settings.Port + "/");
+            listener.Prefixes.Add("http://localhost:" + Settings.Port + "/");
         }
 
         // For the user's benefit: <origin, time of last status request, last origin we refused>.
@@ -139,7 +139,7 @@ namespace TerrainGen
                     Send(res, 200, new Dictionary<string, object>
                     {
                         { "helper", "terraingen-reforger" },
-                        { "version", 2 },
+                        { "version", Settings.Version },
                         { "toolsDir", settings.ToolsDir },
                         { "gameDir", settings.GameDir },
                         { "addonsDir", settings.AddonsDir },

@@ -108,7 +108,7 @@ namespace TerrainGen
                 // An HttpListenerException at start almost always means the server's port is
                 // taken, most likely by a copy that is already running.
                 var detail = ex is HttpListenerException
-                    ? "Port " + 47615 + " is in use. Is another copy of the helper running?"
+                    ? "Port " + Settings.Port + " is in use. Is another copy of the helper running?"
                     : ex.Message;
                 MessageBox.Show("TerrainGen Helper could not start: " + detail, RunValue, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 tray.Visible = false;
@@ -180,8 +180,7 @@ namespace TerrainGen
             string status;
             if (current != null)
             {
-                // Twelve is the fixed number of import steps shown to the user.
-                status = "Importing " + current.Name + ": step " + current.StepNumber + " of " + 12;
+                status = "Importing " + current.Name + ": step " + current.StepNumber + " of " + ImportJob.StepTotal;
             }
             else
             {
