@@ -120,7 +120,7 @@ namespace TerrainGen
             return panel;
         }
 
-        private static Label Text2(string text)
+        private static Label RowLabel(string text)
         {
             return new Label { Text = text, AutoSize = true, Margin = new Padding(3, 6, 3, 3) };
         }
@@ -332,7 +332,7 @@ namespace TerrainGen
         {
             var change = new Button { Text = "Change...", AutoSize = true };
             var auto = new Button { Text = "Detect", AutoSize = true };
-            grid.Controls.Add(Text2(label), 0, row);
+            grid.Controls.Add(RowLabel(label), 0, row);
             grid.Controls.Add(box, 1, row);
             grid.Controls.Add(change, 2, row);
             grid.Controls.Add(auto, 3, row);
