@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -292,7 +292,7 @@ namespace TerrainGen
                 // ExtractToDirectory throws if a file already exists, so a partial folder must be
                 // removed first.
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
-                using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(bytes), System.IO.Compression.ZipArchiveMode.Read))
+                using (var zip = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read))
                     zip.ExtractToDirectory(folder);
 
                 File.WriteAllText(marker, stamp);
@@ -337,8 +337,7 @@ namespace TerrainGen
                 // A reader behind the buffer skips the lost lines instead of failing; with first
                 // 500 and seen 200 it gets lines 500 to 1499.
                 if (seen < first) seen = first; // fell off the buffer
-                string[] lines = System.Linq.Enumerable.ToArray(
-                    System.Linq.Enumerable.Skip(recent, (int)(seen - first)));
+                string[] lines = recent.Skip((int)(seen - first)).ToArray();
                 seen = total;
                 return lines;
             }
